@@ -417,3 +417,24 @@ namespace BririLix
         void GetHashCode(out int pVal);
     }
 }
+
+namespace BririLix
+{
+    public enum GX_VARTYPE
+    {
+        GX_VT_NONE,
+        GX_VT_STR
+    }
+
+    public enum GX_NW_TYPE
+    {
+        GX_NW_TCPIP,
+        GX_NW_UDP
+    }
+
+    public enum GX_MEDIA_STATE_CHANGE
+    {
+        GX_MEDIA_STATE_CLOSED,
+        GX_MEDIA_STATE_OPEN
+    }
+}
