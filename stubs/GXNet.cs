@@ -2,12 +2,14 @@
 // it does the component's work on System.Net.Sockets.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 
 namespace BririLix
 {
@@ -44,17 +46,23 @@ namespace BririLix
 
         public void Connect()
         {
-            var s = new Socket(SocketType.Stream, ProtocolType.Tcp);
+            var s = NewSocket();
             s.Connect(HostName, HostPort);
-            Open(s, () => Read(s, null));
+            var host = new Peer(0, Plain(s.RemoteEndPoint), s);
+            Open(s, () => Read(s, host));
         }
 
         public void StartServer()
         {
-            var s = new Socket(SocketType.Stream, ProtocolType.Tcp);
+            var s = NewSocket();
             s.Bind(new IPEndPoint(IPAddress.IPv6Any, ServerPort));
-            s.Listen();
             nextId = 0;
+            if (s.SocketType == SocketType.Dgram)
+            {
+                Open(s, () => Read(s, null));
+                return;
+            }
+            s.Listen();
             Open(s, () => Accept(s));
         }
 
@@ -103,7 +111,7 @@ namespace BririLix
             lock (sync) peers = socket.Connected ? new[] { new Peer(0, null, socket) } : clients.Values.Where(p => string.IsNullOrEmpty(Receiver) || p.Info == Receiver).ToArray();
             foreach (var p in peers)
             {
-                p.Socket.Send(bytes);
+                _ = p.Socket != null ? p.Socket.Send(bytes) : socket.SendTo(bytes, p.EndPoint);
                 lock (sync) sent += (ulong)bytes.Length;
             }
         }
@@ -207,6 +215,14 @@ namespace BririLix
 
         public virtual bool AcceptAllClients => true;
 
+        Socket NewSocket() => Protocol == GX_NW_TYPE.GX_NW_UDP ? new Socket(SocketType.Dgram, ProtocolType.Udp) : new Socket(SocketType.Stream, ProtocolType.Tcp);
+
+        static IPEndPoint Plain(EndPoint from)
+        {
+            var ep = (IPEndPoint)from;
+            return ep.Address.IsIPv4MappedToIPv6 ? new IPEndPoint(ep.Address.MapToIPv4(), ep.Port) : ep;
+        }
+
         static object As(byte[] bytes, GX_VARTYPE type) => type == GX_VARTYPE.GX_VT_STR ? Encoding.UTF8.GetString(bytes) : bytes;
 
         void Open(Socket s, ThreadStart read)
@@ -229,7 +245,7 @@ namespace BririLix
                 while (true)
                 {
                     var c = s.Accept();
-                    var p = Join((IPEndPoint)c.RemoteEndPoint, c);
+                    var p = Join(Plain(c.RemoteEndPoint), c);
                     if (p != null)
                     {
                         new Thread(() => Read(c, p)) { IsBackground = true }.Start();
@@ -242,10 +258,9 @@ namespace BririLix
         }
 
         // A new client, with the next ID, when it is taken; null when it is refused.
-        Peer Join(IPEndPoint from, Socket s)
+        Peer Join(IPEndPoint ep, Socket s)
         {
             IGXNetThread thread = this;
-            var ep = from.Address.IsIPv4MappedToIPv6 ? new IPEndPoint(from.Address.MapToIPv4(), from.Port) : from;
             var p = new Peer(Interlocked.Increment(ref nextId), ep, s);
             if (!thread.AcceptAllClients && !thread.OnAcceptClient(p.ID, ep.Address.ToString(), ep.Port))
             {
@@ -255,6 +270,21 @@ namespace BririLix
             lock (sync) clients[p.ID] = p;
             thread.OnClientConnected(p.ID, ep.Address.ToString(), ep.Port);
             return p;
+        }
+
+        // The UDP client that sent from there, taken as a new client the first time; null when it is refused.
+        Peer Find(EndPoint from)
+        {
+            var ep = Plain(from);
+            lock (sync)
+            {
+                var p = clients.Values.FirstOrDefault(c => c.EndPoint.Equals(ep));
+                if (p != null)
+                {
+                    return p;
+                }
+            }
+            return Join(ep, null);
         }
 
         void Drop(Peer p)
@@ -283,28 +313,38 @@ namespace BririLix
             s.Close();
         }
 
-        // Reads a client's connection to its host (peer null) or a server's client, until it ends.
+        // Reads the connection to the host (peer ID 0), a TCP client (peer ID above 0) or a UDP server's datagrams (peer null), until it ends.
         void Read(Socket s, Peer peer)
         {
             IGXNetThread thread = this;
             var buffer = new byte[ushort.MaxValue];
-            var sender = peer?.Info ?? ((IPEndPoint)s.RemoteEndPoint).Address + ":" + ((IPEndPoint)s.RemoteEndPoint).Port;
+            bool packet = s.SocketType == SocketType.Dgram;
             try
             {
-                for (int n; (n = s.Receive(buffer)) != 0;)
+                for (int n; ;)
                 {
+                    EndPoint from = s.LocalEndPoint;
+                    if ((n = peer == null ? s.ReceiveFrom(buffer, ref from) : s.Receive(buffer)) == 0 && !packet)
+                    {
+                        break;
+                    }
                     object data = buffer[..n];
-                    thread.Received(ref data, false, sender);
+                    if ((peer ?? Find(from)) is Peer p)
+                    {
+                        thread.Received(ref data, packet, p.Info);
+                    }
                 }
             }
             catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
             {
-                if (peer == null ? socket == s : clients.ContainsKey(peer.ID))
+                bool failed;
+                lock (sync) failed = peer?.ID > 0 ? clients.ContainsKey(peer.ID) : socket == s;
+                if (failed)
                 {
                     thread.OnError(e.Message);
                 }
             }
-            if (peer != null)
+            if (peer?.ID > 0)
             {
                 Drop(peer);
             }
@@ -314,22 +354,66 @@ namespace BririLix
             }
         }
 
-        public void AboutBox() => throw new NotImplementedException();
-        public bool Properties(int ParentWindow) => throw new NotImplementedException();
-        public void Copy(object Target) => throw new NotImplementedException();
-        public void LoadSettings(string RegPath, bool LocalMachine) => throw new NotImplementedException();
-        public void SaveSettings(string bstrRegPath, bool bLocalMachine) => throw new NotImplementedException();
-        public string Name => throw new NotImplementedException();
-        public void OpenMedia() => throw new NotImplementedException();
-        public void Send(ref object Data, string Receiver) => throw new NotImplementedException();
-        public string MediaTypeAsString => throw new NotImplementedException();
-        public string GetSettings() => throw new NotImplementedException();
-        public void SetSettings(string XMLData) => throw new NotImplementedException();
-        public int LocaleIdentifier { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public object GetAvailableLocaleIdentifiers() => throw new NotImplementedException();
-        public object Validate() => throw new NotImplementedException();
-        public int GetInfoWindow(int Parent, int Interval) => throw new NotImplementedException();
-        public int VisibleControls { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public void GetHashCode(out int pVal) => throw new NotImplementedException();
+        public void OpenMedia()
+        {
+            if (Server)
+            {
+                StartServer();
+            }
+            else
+            {
+                Connect();
+            }
+        }
+
+        public void Send(ref object Data, string Receiver) => Send(Data, GX_VARTYPE.GX_VT_NONE, Receiver);
+        public string Name => Server ? ServerPort.ToString() : HostName + ":" + HostPort;
+        public string MediaTypeAsString => "Net";
+
+        public string GetSettings()
+        {
+            return new XElement("GXNet", new XElement("Protocol", Protocol), new XElement("Server", Server), new XElement("HostName", HostName), new XElement("HostPort", HostPort), new XElement("ServerPort", ServerPort)).ToString();
+        }
+
+        public void SetSettings(string XMLData)
+        {
+            var settings = XElement.Parse(XMLData);
+            Protocol = Enum.Parse<GX_NW_TYPE>(settings.Element("Protocol").Value);
+            Server = (bool)settings.Element("Server");
+            HostName = (string)settings.Element("HostName");
+            HostPort = (int)settings.Element("HostPort");
+            ServerPort = (int)settings.Element("ServerPort");
+        }
+
+        // The component keeps its settings in the Windows registry, which is not here: the stand-in keeps them in a file named after the path.
+        static string SettingsFile(string path, bool localMachine)
+        {
+            var file = Path.Combine(Environment.GetFolderPath(localMachine ? Environment.SpecialFolder.CommonApplicationData : Environment.SpecialFolder.ApplicationData), path + ".xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            return file;
+        }
+
+        public void SaveSettings(string bstrRegPath, bool bLocalMachine) => File.WriteAllText(SettingsFile(bstrRegPath, bLocalMachine), GetSettings());
+        public void LoadSettings(string RegPath, bool LocalMachine) => SetSettings(File.ReadAllText(SettingsFile(RegPath, LocalMachine)));
+        public void Copy(object Target) => ((IGXMedia2)Target).SetSettings(GetSettings());
+        public override bool Equals(object Value) => Value is IGXMedia2 media && media.GetSettings() == GetSettings();
+        public override int GetHashCode() => GetSettings().GetHashCode();
+        public void GetHashCode(out int pVal) => pVal = GetHashCode();
+
+        public object Validate()
+        {
+            return Server ? (ServerPort == 0 ? "The server port is missing." : null)
+                : string.IsNullOrEmpty(HostName) ? "The host name is missing."
+                : HostPort == 0 ? "The host port is missing." : null;
+        }
+
+        public int LocaleIdentifier { get; set; } = 1033;
+        public object GetAvailableLocaleIdentifiers() => new[] { 1033 };
+
+        // The component's windows are Windows windows, which cannot be shown here.
+        public void AboutBox() => Console.WriteLine("GXNet stand-in: the GXNet COM component's work on System.Net.Sockets.");
+        public bool Properties(int ParentWindow) => false;
+        public int GetInfoWindow(int Parent, int Interval) => 0;
+        public int VisibleControls { get; set; }
     }
 }
