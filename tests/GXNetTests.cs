@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -98,6 +100,42 @@ namespace BririLix
             Assert.True(watch.ElapsedMilliseconds < 10000);
             client.Close();
             server.Close();
+        }
+
+        [Fact]
+        public void UdpRoundTrip()
+        {
+            int port = FreePort();
+            var server = new Echo { Protocol = GX_NW_TYPE.GX_NW_UDP, Server = true, ServerPort = port };
+            var client = new GXNet { Protocol = GX_NW_TYPE.GX_NW_UDP, HostName = "localhost", HostPort = port };
+            server.OpenMedia();
+            client.OpenMedia();
+            Assert.True(client.SendSync("ping\n", GX_VARTYPE.GX_VT_NONE, "", "\n", 0, 5000, false, GX_VARTYPE.GX_VT_STR, out object reply));
+            Assert.Equal("ping\n", reply);
+            Assert.True(server.Packet);
+            Assert.Equal(new object[] { server.Told.ToArray()[1] }, server.GetActiveClients());
+            client.Close();
+            server.Close();
+        }
+
+        [Fact]
+        public void Settings()
+        {
+            var client = new GXNet { Protocol = GX_NW_TYPE.GX_NW_UDP, HostPort = 4059 };
+            Assert.Equal("The host name is missing.", client.Validate());
+            client.HostName = "localhost";
+            var other = new GXNet();
+            Assert.False(other.Equals(client));
+            other.SetSettings(client.GetSettings());
+            Assert.True(other.Equals(client));
+            var copy = new GXNet();
+            client.Copy(copy);
+            Assert.True(copy.Equals(client));
+            client.SaveSettings("BririLix.Tests", false);
+            var loaded = new GXNet();
+            loaded.LoadSettings("BririLix.Tests", false);
+            Assert.True(loaded.Equals(client));
+            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BririLix.Tests.xml"));
         }
     }
 }
