@@ -303,10 +303,10 @@ namespace BririLix
             ((IGXNetThread)this).OnClientDisconnected(p.ID, p.EndPoint.Address.ToString(), p.EndPoint.Port);
         }
 
-        // Closes a socket so that its reader and its peer see the connection end, not fail.
+        // Closes a socket so that its reader and its TCP peer see the connection end, not fail.
         static void End(Socket s)
         {
-            if (s.Connected)
+            if (s.Connected && s.SocketType == SocketType.Stream)
             {
                 s.Shutdown(SocketShutdown.Both);
             }
