@@ -124,6 +124,8 @@ namespace BririLix
             var client = new GXNet { Protocol = GX_NW_TYPE.GX_NW_UDP, HostPort = 4059 };
             Assert.Equal("The host name is missing.", client.Validate());
             client.HostName = "localhost";
+            client.Server = true;
+            client.ServerPort = 4060;
             var other = new GXNet();
             Assert.False(other.Equals(client));
             other.SetSettings(client.GetSettings());
@@ -135,6 +137,7 @@ namespace BririLix
             var loaded = new GXNet();
             loaded.LoadSettings("BririLix.Tests", false);
             Assert.True(loaded.Equals(client));
+            Assert.Equal("localhost", loaded.HostName);
             File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BririLix.Tests.xml"));
         }
     }
