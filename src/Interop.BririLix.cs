@@ -99,6 +99,15 @@ namespace BririLix
         [MethodImpl(MethodImplOptions.InternalCall)]
         new void LoadSettings([In, MarshalAs(UnmanagedType.BStr)] string RegPath, [In] bool LocalMachine);
 
+        [DispId(5)]
+        new string Name
+        {
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            [DispId(5)]
+            get;
+        }
+
         [DispId(6)]
         [MethodImpl(MethodImplOptions.InternalCall)]
         new void OpenMedia();
@@ -114,6 +123,15 @@ namespace BririLix
         [MethodImpl(MethodImplOptions.InternalCall)]
         [DispId(9)]
         new void Send([In, MarshalAs(UnmanagedType.Struct), Out] ref object Data, [In, MarshalAs(UnmanagedType.BStr)] string Receiver);
+
+        [DispId(10)]
+        new string MediaTypeAsString
+        {
+            [return: MarshalAs(UnmanagedType.BStr)]
+            [DispId(10)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            get;
+        }
 
         [DispId(11)]
         [MethodImpl(MethodImplOptions.InternalCall)]
@@ -359,13 +377,94 @@ namespace BririLix
         [DispId(3)]
         new void Close();
 
+        [DispId(4)]
+        new bool IsOpen
+        {
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [DispId(4)]
+            [TypeLibFunc((short)0x440)]
+            get;
+        }
+
         [MethodImpl(MethodImplOptions.InternalCall)]
         [DispId(5)]
         new void StartServer();
 
+        [DispId(6)]
+        new int ServerPort
+        {
+            [TypeLibFunc((short)4)]
+            [DispId(6)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            get;
+            [param: In]
+            [TypeLibFunc((short)4)]
+            [DispId(6)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            set;
+        }
+
+        [DispId(7)]
+        new GX_NW_TYPE Protocol
+        {
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [TypeLibFunc((short)4)]
+            [DispId(7)]
+            get;
+            [param: In]
+            [TypeLibFunc((short)4)]
+            [DispId(7)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            set;
+        }
+
+        [DispId(8)]
+        new string HostName
+        {
+            [return: MarshalAs(UnmanagedType.BStr)]
+            [TypeLibFunc((short)4)]
+            [DispId(8)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            get;
+            [TypeLibFunc((short)4)]
+            [DispId(8)]
+            [param: In]
+            [param: MarshalAs(UnmanagedType.BStr)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            set;
+        }
+
+        [DispId(9)]
+        new int HostPort
+        {
+            [DispId(9)]
+            [TypeLibFunc((short)4)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            get;
+            [param: In]
+            [TypeLibFunc((short)4)]
+            [DispId(9)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            set;
+        }
+
         [MethodImpl(MethodImplOptions.InternalCall)]
         [DispId(1610743822)]
         new bool Properties([In, ComAliasName("BririLix.LONG_PTR")] int ParentWindow = 0);
+
+        [DispId(11)]
+        new bool Server
+        {
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [DispId(11)]
+            [TypeLibFunc((short)4)]
+            get;
+            [TypeLibFunc((short)4)]
+            [param: In]
+            [DispId(11)]
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            set;
+        }
 
         [DispId(1610809344)]
         [MethodImpl(MethodImplOptions.InternalCall)]
