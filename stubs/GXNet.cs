@@ -111,7 +111,14 @@ namespace BririLix
             lock (sync) peers = socket.Connected ? new[] { new Peer(0, null, socket) } : clients.Values.Where(p => string.IsNullOrEmpty(Receiver) || p.Info == Receiver).ToArray();
             foreach (var p in peers)
             {
-                _ = p.Socket != null ? p.Socket.Send(bytes) : socket.SendTo(bytes, p.EndPoint);
+                if (p.Socket != null)
+                {
+                    p.Socket.Send(bytes);
+                }
+                else
+                {
+                    socket.SendTo(bytes, p.EndPoint);
+                }
                 lock (sync) sent += (ulong)bytes.Length;
             }
         }
@@ -321,10 +328,11 @@ namespace BririLix
             bool packet = s.SocketType == SocketType.Dgram;
             try
             {
-                for (int n; ;)
+                while (true)
                 {
                     EndPoint from = s.LocalEndPoint;
-                    if ((n = peer == null ? s.ReceiveFrom(buffer, ref from) : s.Receive(buffer)) == 0 && !packet)
+                    int n = peer == null ? s.ReceiveFrom(buffer, ref from) : s.Receive(buffer);
+                    if (n == 0 && !packet)
                     {
                         break;
                     }
